@@ -14,6 +14,7 @@ namespace DrameRen.Tests
     // Each test runs the launcher against its own app-data folder and the stand-in engine (stubs/launcher.js).
     public class ProgramTests : IDisposable
     {
+        private static readonly Type program = typeof(SplashForm).Assembly.GetType("DrameRen.Program");
         private static readonly string baseDir = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string nodeLink = Path.Combine(baseDir, "node.exe");
         private readonly string appDataDir;
@@ -78,7 +79,7 @@ namespace DrameRen.Tests
 
         private static void RunMain()
         {
-            typeof(SplashForm).Assembly.GetType("DrameRen.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
 
         private List<string> RunSplash(string nodeArguments)
@@ -116,7 +117,7 @@ namespace DrameRen.Tests
         [Fact]
         public void PortFallsBackTo3000()
         {
-            MethodInfo read = typeof(SplashForm).Assembly.GetType("DrameRen.Program").GetMethod("ReadConfiguredPort", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo read = program.GetMethod("ReadConfiguredPort", BindingFlags.NonPublic | BindingFlags.Static);
             Assert.Equal(3000, read.Invoke(null, new object[] { appDataDir }));
             foreach (string content in new string[] { "HOST=x\n", "PORT=abc\n", "PORT=0\n" })
             {
