@@ -73,7 +73,7 @@ namespace DrameRen
             timer = new Timer();
             timer.Interval = 150;
             timer.Tick += delegate {
-                elapsed += 150;
+                elapsed += timer.Interval;
 
                 // Controlla se il processo Node.js si è interrotto o ha restituito un errore
                 if (nodeProc != null && nodeProc.HasExited)
